@@ -144,3 +144,85 @@ public static class ScreenColorMath {
   public static Dictionary<string,object> Default(){var values=new Dictionary<string,object>();for(int i=0;i<7;i++)values.Add(keys[i],defaults[i]);return values;}
   public static bool Same(float[] a,float[] b){if(a==null||b==null||a.Length!=25||b.Length!=25)return false;for(int i=0;i<25;i++)if(Math.Abs(a[i]-b[i])>0.00001)return false;return true;}
 }
+public sealed class ClientWindow:Form{
+  readonly string profile,origin,logFile;readonly WebView2 view=new WebView2{Dock=DockStyle.Fill};readonly JavaScriptSerializer json=new JavaScriptSerializer{MaxJsonLength=16777216};
+  readonly LocalWorkspace workspace=new LocalWorkspace();readonly ScreenColors colors;readonly CredentialVault vault;readonly ClientUpdates updates;readonly LocalVpn vpn;readonly UploadQueue uploads;DownloadTransfers downloads;PersistentRgb rgb;string owner;bool started;
+  public static void Run(string profile,string origin,string logFile){Application.EnableVisualStyles();using(var window=new ClientWindow(profile,origin,logFile))Application.Run(window);}
+  ClientWindow(string p,string o,string log){
+    profile=p;origin=o;logFile=log;Text="BelveTro";Width=1280;Height=800;StartPosition=FormStartPosition.CenterScreen;Controls.Add(view);
+    colors=new ScreenColors(profile);vault=new CredentialVault(profile,origin);updates=new ClientUpdates(profile,origin);vpn=new LocalVpn(profile,origin);uploads=new UploadQueue(profile,origin);
+    Load+=async delegate{
+      try{
+        var environment=await StartupPhase.Await(CoreWebView2Environment.CreateAsync(null,profile,null),30000);await StartupPhase.Await(view.EnsureCoreWebView2Async(environment),30000);
+        var core=view.CoreWebView2;downloads=new DownloadTransfers(core,origin,()=>Task.FromResult(owner));core.WebMessageReceived+=Received;
+        core.NavigationCompleted+=(s,e)=>{if(e.IsSuccess&&!started){started=true;updates.SuccessfulStart();}};core.Navigate(origin);
+      }catch(Exception error){
+        try{File.AppendAllText(logFile,DateTime.UtcNow.ToString("o")+" WINDOW_FAILED "+error.GetType().FullName+": "+error.Message+Environment.NewLine+error.StackTrace+Environment.NewLine);}catch{}
+        MessageBox.Show("De BelveTro App-app kon niet starten. Opstartverslag: "+logFile+". Open het dashboard via "+origin+".","BelveTro App",MessageBoxButtons.OK,MessageBoxIcon.Error);Close();
+      }
+    };
+    FormClosing+=delegate{colors.Dispose();Task.Run(()=>vpn.Stop()).Wait(20000);if(downloads!=null)downloads.Dispose();};
+  }
+  static string S(Dictionary<string,object> m,string key){object v;return m.TryGetValue(key,out v)?v as string:null;}
+  static object V(Dictionary<string,object> m,string key){object v;m.TryGetValue(key,out v);return v;}
+  static List<object> L(Dictionary<string,object> m,string key){var v=V(m,key) as System.Collections.IEnumerable;return v==null||v is string?new List<object>():v.Cast<object>().ToList();}
+  static string[] Strings(Dictionary<string,object> m,string key){return V(m,key)==null?null:L(m,key).Select(x=>x as string).ToArray();}
+  PersistentRgb Rgb(){return rgb??(rgb=new PersistentRgb());}
+  async void Received(object sender,CoreWebView2WebMessageReceivedEventArgs e){
+    Uri source;if(!Uri.TryCreate(e.Source,UriKind.Absolute,out source)||source.GetLeftPart(UriPartial.Authority)!=origin)return;
+    object id=null;var handles=new List<object>();
+    try{var m=json.Deserialize<Dictionary<string,object>>(e.WebMessageAsJson);if(m==null)throw new Exception("Ongeldig bericht.");id=V(m,"id");
+      var data=await Handle(m,e.AdditionalObjects,handles);
+      Post(new{kind="reply",id,ok=true,data},handles);
+      if(S(m,"action")=="update-install"&&data!=null&&true.Equals(data.GetType().GetProperty("started").GetValue(data)))BeginInvoke((Action)Close);
+    }catch(Exception error){Post(new{kind="reply",id,ok=false,error=error.Message},null);}
+  }
+  void Post(object reply,List<object> handles){var text=json.Serialize(reply);if(handles==null||handles.Count==0)view.CoreWebView2.PostWebMessageAsJson(text);else view.CoreWebView2.PostWebMessageAsJson(text,handles);}
+  object Handle(UploadQueue.Opened opened,List<object> handles){handles.Add(view.CoreWebView2.Environment.CreateWebFileSystemFileHandle(opened.path,CoreWebView2FileSystemHandlePermission.ReadOnly));return opened.info;}
+  async Task<object> Handle(Dictionary<string,object> m,IReadOnlyList<object> extra,List<object> handles){
+    string token=S(m,"token");var workflow=V(m,"workflow") as Dictionary<string,object>??new Dictionary<string,object>();
+    switch(S(m,"action")){
+      case"workspace-choose":return workspace.Choose(this);
+      case"workspace-snapshot":return workspace.Snapshot(token);
+      case"workspace-apply":return workspace.Apply(token,V(m,"files") as System.Collections.IEnumerable);
+      case"workspace-clear":return workspace.Clear();
+      case"artifact-start":return workspace.ArtifactStart(token,S(m,"name"),Convert.ToInt64(V(m,"size")));
+      case"artifact-chunk":return workspace.ArtifactChunk(token,S(m,"id"),Convert.ToInt64(V(m,"offset")),S(m,"data"));
+      case"artifact-finish":return workspace.ArtifactFinish(token,S(m,"id"));
+      case"artifact-cancel":return workspace.ArtifactCancel(token,S(m,"id"));
+      case"screen-capture":return await ScreenPreview.Capture(this);
+      case"colors-set":return await colors.Request("set",V(m,"values") as Dictionary<string,object>);
+      case"colors-state":return await colors.Request("state");
+      case"colors-stop":return await colors.Request("stop");
+      case"login-read":return vault.Read();
+      case"login-save":vault.Save(S(m,"username"),S(m,"password"));return null;
+      case"login-clear":vault.Clear();return null;
+      case"update-check":return await updates.Check();
+      case"update-install":return await updates.Install();
+      case"rgb-effect":return await Task.Run(()=>Rgb().Start(S(m,"device"),S(m,"preset"),Convert.ToDouble(V(m,"speed")),Strings(m,"colors")));
+      case"rgb-solid":return await Task.Run(()=>Rgb().Set(S(m,"device"),S(m,"color")));
+      case"rgb-stop":return await Task.Run(()=>Rgb().Stop());
+      case"rgb-state":return await Task.Run(()=>Rgb().State());
+      case"rgb-shutdown":return await Task.Run(()=>Rgb().Shutdown());
+      case"rgb-clear":await Task.Run(()=>Rgb().Clear());return null;
+      case"rgb-frame":return RgbEffects.Frame(S(m,"preset"),Convert.ToInt32(V(m,"count")),Convert.ToDouble(V(m,"seconds")),Convert.ToDouble(V(m,"speed")),Strings(m,"colors"));
+      case"vpn-info":return vpn.Info();
+      case"vpn-install":return await vpn.Install();
+      case"vpn-start":await vpn.Start();return null;
+      case"vpn-call":return await vpn.Call(new Dictionary<string,object>{{"method",V(m,"method")},{"path",V(m,"path")},{"body",V(m,"body")}});
+      case"vpn-setup":return await vpn.Setup();
+      case"vpn-remove":return await vpn.Remove();
+      case"session":owner=S(m,"owner");return null;
+      case"downloads-list":return downloads.List(owner);
+      case"download-cancel":return downloads.Cancel(owner,S(m,"id"));
+      case"uploads-register":return uploads.Register(owner,workflow,extra.OfType<CoreWebView2File>().Select(f=>f.Path).ToList(),L(m,"files"));
+      case"uploads-register-batch":return uploads.RegisterBatch(owner,S(m,"id"),Convert.ToInt32(V(m,"offset")),Convert.ToInt32(V(m,"total")),workflow,extra.OfType<CoreWebView2File>().Select(f=>f.Path).ToList(),L(m,"files"));
+      case"uploads-list":return uploads.List(owner,true.Equals(V(m,"compact")));
+      case"uploads-files":return uploads.Files(owner,S(m,"id"),Convert.ToInt32(V(m,"offset")),Convert.ToInt32(V(m,"limit")));
+      case"uploads-forget":return uploads.Forget(owner,S(m,"id"));
+      case"uploads-open":return Handle(uploads.Open(owner,S(m,"id"),Convert.ToInt32(V(m,"index"))),handles);
+      case"uploads-open-many":return uploads.OpenMany(owner,S(m,"id"),L(m,"indices").Select(Convert.ToInt32).ToArray()).Select(o=>Handle(o,handles)).ToList();
+      default:throw new Exception("Onbekende actie.");
+    }
+  }
+}
