@@ -19,7 +19,7 @@ public static class ColorAgent{
   public static int Main(string[] args){
     int pid;long start;if(args.Length!=3||!int.TryParse(args[1],out pid)||!long.TryParse(args[2],out start))return 2;
     if(!MagInitialize())return 3;
-    new Thread(()=>{while(Alive(pid,start))Thread.Sleep(500);lock(gate){Restore();Environment.Exit(0);}}){IsBackground=true}.Start();
+    new Thread(()=>{while(AppProcess.Alive(pid,start))Thread.Sleep(500);lock(gate){Restore();Environment.Exit(0);}}){IsBackground=true}.Start();
     using(var server=new NamedPipeServerStream(args[0],PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous))
       while(true){
         server.WaitForConnection();bool stop=false;
@@ -33,9 +33,6 @@ public static class ColorAgent{
         server.Disconnect();if(stop)return 0;
       }
   }
-  // De starttijd onderscheidt de app van een later proces met hetzelfde pid; Mono leidt hem af uit de
-  // uptime, zodat twee processen enkele milliseconden kunnen verschillen.
-  static bool Alive(int pid,long start){try{using(var parent=Process.GetProcessById(pid))return !parent.HasExited&&Math.Abs(parent.StartTime.ToUniversalTime().Ticks-start)<TimeSpan.TicksPerSecond;}catch(ArgumentException){return false;}catch(InvalidOperationException){return false;}}
   static void Restore(){MagSetFullscreenColorEffect(ScreenColorMath.Matrix(ScreenColorMath.Default()));applied=null;values=null;}
   static bool Active(){var now=new float[25];return applied!=null&&MagGetFullscreenColorEffect(now)&&ScreenColorMath.Same(now,applied);}
   static object Handle(string line,out bool stop){
