@@ -35,7 +35,12 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2FileSystemHandle { public string Path { get; internal set; } public CoreWebView2FileSystemHandlePermission Permission { get; internal set; } }
     public class CoreWebView2File { public string Path { get; internal set; } }
-    public class CoreWebView2Deferral { internal Action done; public void Complete() { var next = Interlocked.Exchange(ref done, null); if (next != null) next(); } }
+    public class CoreWebView2Deferral
+    {
+        Action next; bool completed;
+        public void Complete() { Action run; lock (this) { if (completed) return; completed = true; run = next; } if (run != null) run(); }
+        internal void Then(Action action) { lock (this) { if (!completed) { next = action; return; } } action(); }
+    }
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs { public bool IsSuccess { get; internal set; } }
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
@@ -150,7 +155,7 @@ namespace Microsoft.Web.WebView2.Core
                 var args = new CoreWebView2DownloadStartingEventArgs { DownloadOperation = operation };
                 if (DownloadStarting != null) DownloadStarting(this, args);
                 Action start = () => new Thread(() => operation.Run(post)) { IsBackground = true }.Start();
-                if (args.deferral == null) start(); else args.deferral.done = start;
+                if (args.deferral == null) start(); else args.deferral.Then(start);
             });
         }
     }
