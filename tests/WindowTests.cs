@@ -39,8 +39,7 @@ public class WindowTests
             string project = Path.Combine(page.Home, "Desktop", "Project"); Directory.CreateDirectory(project);
             File.WriteAllText(Path.Combine(project, "app.js"), "console.log(1)"); File.WriteAllText(Path.Combine(project, ".env"), "GEHEIM=1");
             page.Send("{\"id\":\"kies\",\"action\":\"workspace-choose\"}");
-            ClickInDialog("Browse For Folder", 94, 134, 175, 295);
-            var reply = page.WaitFor(l => l.Contains("\"id\":\"kies\""));
+            var reply = ClickInDialog(page, "Browse For Folder", 94, 134, 175, 295, "\"id\":\"kies\"");
             Assert.True(reply.Contains("\"ok\":true"), reply); var chosen = D(Page.Parse(reply)["data"]);
             Assert.Equal(project, chosen["path"]);
             var snapshot = D(page.Data("workspace-snapshot", new { token = chosen["token"] }));
@@ -53,13 +52,18 @@ public class WindowTests
         }
     }
 
-    // Klikt in Mono's mapkeuzevenster de map aan en dan OK (plaatsen binnen het venster).
-    static void ClickInDialog(string title, int x, int y, int okX, int okY)
+    // Klikt in Mono's mapkeuzevenster de map aan en dan OK (plaatsen binnen het venster), tot het antwoord er is;
+    // het venster komt eerst bovenaan, want vensters van andere tests kunnen erover liggen.
+    static string ClickInDialog(Page page, string title, int x, int y, int okX, int okY, string answer)
     {
-        string window = "";
-        for (int i = 0; i < 100 && window == ""; i++) { Thread.Sleep(200); window = Run("xdotool", "search --onlyvisible --name \"" + title + "\"").Split('\n')[0]; }
-        Thread.Sleep(1000);
-        Run("xdotool", "mousemove --window " + window + " " + x + " " + y + " click 1 sleep 0.5 mousemove --window " + window + " " + okX + " " + okY + " click 1");
+        for (int attempt = 0; ; attempt++)
+        {
+            string window = "";
+            for (int i = 0; i < 100 && window == ""; i++) { Thread.Sleep(200); window = Run("xdotool", "search --onlyvisible --name \"" + title + "\"").Split('\n')[0]; }
+            Thread.Sleep(1000);
+            Run("xdotool", "windowraise " + window + " mousemove --window " + window + " " + x + " " + y + " click 1 sleep 0.5 windowraise " + window + " mousemove --window " + window + " " + okX + " " + okY + " click 1");
+            try { return page.WaitFor(l => l.Contains(answer), 5); } catch (TimeoutException) { if (attempt == 2) throw; }
+        }
     }
 
     static string Run(string file, string arguments)
