@@ -48,6 +48,11 @@ public class WindowTests
             page.Data("workspace-apply", new { token = chosen["token"], files = new[] { new { path = "src/nieuw.ts", content = "export {}" } } });
             Assert.Equal("export {}", File.ReadAllText(Path.Combine(project, "src", "nieuw.ts")));
             Assert.Equal("Ongeldig projectpad.", page.Error("workspace-apply", new { token = chosen["token"], files = new[] { new { path = "../buiten.js", content = "" } } }));
+            var artifact = (string)D(page.Data("artifact-start", new { token = chosen["token"], name = "rapport.md", size = 5 }))["id"];
+            page.Data("artifact-chunk", new { id = artifact, token = chosen["token"], offset = 0, data = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("hallo")) });
+            Assert.Equal("Download is onvolledig.", page.Error("artifact-finish", new { id = "ander", token = chosen["token"] }));
+            page.Data("artifact-finish", new { id = artifact, token = chosen["token"] });
+            Assert.Equal("hallo", File.ReadAllText(Path.Combine(project, "rapport.md")));
             Assert.Equal("Kies eerst jouw projectmap opnieuw.", page.Error("workspace-snapshot", new { token = "fout" }));
         }
     }
@@ -103,6 +108,8 @@ public class WindowTests
             Assert.Equal(job["id"], D(list[0])["id"]); Assert.Equal(13, D(list[0])["size"]); Assert.Equal(2, D(list[0])["total"]);
             var reply = page.Ask("uploads-open", new { id = job["id"], index = 1 });
             Assert.Equal("b.txt", D(reply["data"])["name"]); Assert.EndsWith("\t" + b, (string)reply["line"]);
+            var both = page.Ask("uploads-open-many", new { id = job["id"], indices = new[] { 0, 1 } });
+            Assert.Equal(2, ((ArrayList)both["data"]).Count); Assert.EndsWith("\t" + a + "\t" + b, (string)both["line"]);
             File.WriteAllText(b, "veranderd");
             Assert.StartsWith("Het originele bestand is gewijzigd.", page.Error("uploads-open", new { id = job["id"], index = 1 }));
         }

@@ -178,7 +178,7 @@ public sealed class ClientWindow:Form{
     }catch(Exception error){Post(new{kind="reply",id,ok=false,error=error.Message},null);}
   }
   void Post(object reply,List<object> handles){var text=json.Serialize(reply);if(handles==null||handles.Count==0)view.CoreWebView2.PostWebMessageAsJson(text);else view.CoreWebView2.PostWebMessageAsJson(text,handles);}
-  object Handle(UploadQueue.Opened opened,List<object> handles){handles.Add(view.CoreWebView2.Environment.CreateWebFileSystemFileHandle(opened.path,CoreWebView2FileSystemHandlePermission.ReadOnly));return opened.info;}
+  object Share(UploadQueue.Opened opened,List<object> handles){handles.Add(view.CoreWebView2.Environment.CreateWebFileSystemFileHandle(opened.path,CoreWebView2FileSystemHandlePermission.ReadOnly));return opened.info;}
   async Task<object> Handle(Dictionary<string,object> m,IReadOnlyList<object> extra,List<object> handles){
     string token=S(m,"token");var workflow=V(m,"workflow") as Dictionary<string,object>??new Dictionary<string,object>();
     switch(S(m,"action")){
@@ -220,8 +220,8 @@ public sealed class ClientWindow:Form{
       case"uploads-list":return uploads.List(owner,true.Equals(V(m,"compact")));
       case"uploads-files":return uploads.Files(owner,S(m,"id"),Convert.ToInt32(V(m,"offset")),Convert.ToInt32(V(m,"limit")));
       case"uploads-forget":return uploads.Forget(owner,S(m,"id"));
-      case"uploads-open":return Handle(uploads.Open(owner,S(m,"id"),Convert.ToInt32(V(m,"index"))),handles);
-      case"uploads-open-many":return uploads.OpenMany(owner,S(m,"id"),L(m,"indices").Select(Convert.ToInt32).ToArray()).Select(o=>Handle(o,handles)).ToList();
+      case"uploads-open":return Share(uploads.Open(owner,S(m,"id"),Convert.ToInt32(V(m,"index"))),handles);
+      case"uploads-open-many":return uploads.OpenMany(owner,S(m,"id"),L(m,"indices").Select(Convert.ToInt32).ToArray()).Select(o=>Share(o,handles)).ToList();
       default:throw new Exception("Onbekende actie.");
     }
   }
