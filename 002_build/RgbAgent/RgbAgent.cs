@@ -17,7 +17,7 @@ using(server)using(var agent=new RgbAgent(Directory.GetCurrentDirectory())){
 agent.Restore();
 while(!agent.Ended){
 server.WaitForConnection();
-try{RgbWire.Write(server,agent.Handle(RgbWire.Read(server)));}catch(Exception){}
+try{RgbWire.Write(server,agent.Handle(RgbWire.Read(server)));RgbWire.Read(server);}catch(Exception){}// wacht tot de app het antwoord las en de verbinding sloot
 server.Disconnect();
 }}
 return 0;
