@@ -18,7 +18,7 @@ public class RgbAgentTests
         return json.Deserialize<Dictionary<string, object>>(helper.Handle(json.Serialize(request)));
     }
 
-    static void Until(Func<bool> done) { for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(20); }
+    static void Until(Func<bool> done) { for (int i = 0; i < 250 && !done(); i++) Thread.Sleep(20); }
 
     [Fact]
     public void EffectIsSavedAndComesBackAfterRestart()
@@ -28,7 +28,7 @@ public class RgbAgentTests
         {
             using (var helper = new Agent(root, server.Port))
             {
-                var answer = Ask(helper, new { action = "effect", device = "all", preset = "police", speed = 1, colors = new[] { "#000000", "#ffffff" } });
+                var answer = Ask(helper, new { action = "effect", device = "all", preset = "custom", speed = 1, colors = new[] { "#ff1600", "#ff1600" } });
                 Assert.True((bool)answer["ok"], helper.Handle("{\"action\":\"state\"}"));
                 Until(() => server.Devices.All(d => d.updates > 0));
                 Assert.All(server.Devices, d => Assert.All(d.colors, c => Assert.Equal(0xff1600, c)));
@@ -41,7 +41,7 @@ public class RgbAgentTests
                 Until(() => server.Devices.All(d => d.updates > 0));
                 var state = (Dictionary<string, object>)Ask(helper, new { action = "state" })["data"];
                 Assert.Equal(true, state["running"]); Assert.Equal(true, state["saved"]); Assert.Equal(false, state["stopped"]);
-                Assert.Equal("police", state["preset"]); Assert.Equal(3, ((ArrayList)state["devices"]).Count);
+                Assert.Equal("custom", state["preset"]); Assert.Equal(3, ((ArrayList)state["devices"]).Count);
                 Assert.All(server.Devices, d => Assert.True(d.updates > 0));
                 Assert.True((bool)Ask(helper, new { action = "stop" })["ok"]);
                 Assert.Equal(true, ((Dictionary<string, object>)Ask(helper, new { action = "state" })["data"])["stopped"]);

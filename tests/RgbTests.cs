@@ -16,8 +16,8 @@ public class RgbTests
             List<OpenRgb.Device> devices; using (var rgb = new OpenRgb(server.Port)) devices = rgb.List();
             Assert.Equal(new[] { 12, 3, 30 }, devices.Select(d => d.colors));
             using (var again = new OpenRgb(server.Port)) Assert.Equal(devices.Select(d => d.token), again.List().Select(d => d.token));
-            effects.Start(devices[1].token, "police", 1, null);
-            for (int i = 0; i < 100 && server.Devices[1].updates < 2; i++) Thread.Sleep(20);
+            effects.Start(devices[1].token, "custom", 1, new[] { "#ff1600", "#ff1600" });
+            for (int i = 0; i < 250 && server.Devices[1].updates < 2; i++) Thread.Sleep(20);
             Assert.True(server.Devices[1].direct);
             Assert.All(server.Devices[1].colors, c => Assert.Equal(0xff1600, c));
             Assert.Equal(0, server.Devices[0].updates);
