@@ -5,6 +5,6 @@ public static class RgbInstallFiles{
 public static void RemoveTree(string root,string parent){
 var full=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
 if(!string.Equals(Path.GetDirectoryName(full),Path.GetFullPath(parent).TrimEnd(Path.DirectorySeparatorChar),StringComparison.OrdinalIgnoreCase))throw new Exception("Onveilig RGB-opruimpad.");
-RgbSettings.Safe(full);LocalVpn.CheckRemovalTree(full,full);if(Directory.Exists(full))Directory.Delete(full,true);
+LocalVpn.CheckRemovalTree(full,full);if(Directory.Exists(full))Directory.Delete(full,true);
 }
 }

@@ -30,10 +30,10 @@ namespace Microsoft.Web.WebView2.Core
             Directory.CreateDirectory(userDataFolder ?? Path.Combine(Path.GetTempPath(), "WebView2"));
             return Task.FromResult(new CoreWebView2Environment());
         }
-        public CoreWebView2FileSystemHandle CreateWebFileSystemFileHandle(string path, CoreWebView2FileSystemHandlePermission permission) { return new CoreWebView2FileSystemHandle { Path = path, Permission = permission }; }
+        public CoreWebView2FileSystemHandle CreateWebFileSystemFileHandle(string path, CoreWebView2FileSystemHandlePermission permission) { return new CoreWebView2FileSystemHandle { Path = path }; }
     }
 
-    public class CoreWebView2FileSystemHandle { public string Path { get; internal set; } public CoreWebView2FileSystemHandlePermission Permission { get; internal set; } }
+    public class CoreWebView2FileSystemHandle { public string Path { get; internal set; } }
     public class CoreWebView2File { public string Path { get; internal set; } }
     public class CoreWebView2Deferral
     {

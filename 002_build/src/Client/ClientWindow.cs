@@ -180,7 +180,7 @@ public sealed class ClientWindow:Form{
   void Post(object reply,List<object> handles){var text=json.Serialize(reply);if(handles==null||handles.Count==0)view.CoreWebView2.PostWebMessageAsJson(text);else view.CoreWebView2.PostWebMessageAsJson(text,handles);}
   object Share(UploadQueue.Opened opened,List<object> handles){handles.Add(view.CoreWebView2.Environment.CreateWebFileSystemFileHandle(opened.path,CoreWebView2FileSystemHandlePermission.ReadOnly));return opened.info;}
   async Task<object> Handle(Dictionary<string,object> m,IReadOnlyList<object> extra,List<object> handles){
-    string token=S(m,"token");var workflow=V(m,"workflow") as Dictionary<string,object>??new Dictionary<string,object>();
+    string token=S(m,"token");var workflow=V(m,"workflow") as Dictionary<string,object>??new Dictionary<string,object>();var paths=extra.OfType<CoreWebView2File>().Select(f=>f.Path).ToList();
     switch(S(m,"action")){
       case"workspace-choose":return workspace.Choose(this);
       case"workspace-snapshot":return workspace.Snapshot(token);
@@ -215,8 +215,8 @@ public sealed class ClientWindow:Form{
       case"session":owner=S(m,"owner");return null;
       case"downloads-list":return downloads.List(owner);
       case"download-cancel":return downloads.Cancel(owner,S(m,"id"));
-      case"uploads-register":return uploads.Register(owner,workflow,extra.OfType<CoreWebView2File>().Select(f=>f.Path).ToList(),L(m,"files"));
-      case"uploads-register-batch":return uploads.RegisterBatch(owner,S(m,"id"),Convert.ToInt32(V(m,"offset")),Convert.ToInt32(V(m,"total")),workflow,extra.OfType<CoreWebView2File>().Select(f=>f.Path).ToList(),L(m,"files"));
+      case"uploads-register":return uploads.Register(owner,workflow,paths,L(m,"files"));
+      case"uploads-register-batch":return uploads.RegisterBatch(owner,S(m,"id"),Convert.ToInt32(V(m,"offset")),Convert.ToInt32(V(m,"total")),workflow,paths,L(m,"files"));
       case"uploads-list":return uploads.List(owner,true.Equals(V(m,"compact")));
       case"uploads-files":return uploads.Files(owner,S(m,"id"),Convert.ToInt32(V(m,"offset")),Convert.ToInt32(V(m,"limit")));
       case"uploads-forget":return uploads.Forget(owner,S(m,"id"));
