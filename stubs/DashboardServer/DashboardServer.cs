@@ -57,6 +57,7 @@ public sealed class DashboardServer : IDisposable
                 }
             }
             catch (IOException) { }
+            catch (AggregateException e) when (e.InnerException is IOException) { } // Mono's SslStream.Write meldt zo een verbroken verbinding
             catch (AuthenticationException) { }
     }
 
