@@ -20,6 +20,9 @@ public class VpnTests
             Assert.Equal(true, connected["connected"]);
             Assert.Matches("^[a-f0-9]{64}$", (string)service.Status["network_key"]); Assert.Equal(1, service.Status["app_operation"]);
             Assert.Equal(false, D(page.Data("vpn-call", new { method = "POST", path = "/api/disconnect", body = (object)null }))["connected"]);
+            // Een verbinding met een querystring krijgt dezelfde netwerksleutel en eigenaarsactie.
+            service.Status.Remove("network_key"); page.Data("vpn-call", new { method = "POST", path = "/api/connect?land=nl", body = (object)null });
+            Assert.Matches("^[a-f0-9]{64}$", (string)service.Status["network_key"]); Assert.Equal(3, service.Status["app_operation"]);
             Assert.Equal("Deze VPN-actie is niet toegestaan.", page.Error("vpn-call", new { method = "DELETE", path = "/api/settings", body = (object)null }));
             Assert.Equal("Deze VPN-actie is niet toegestaan.", page.Error("vpn-call", new { method = "GET", path = "/api/../status", body = (object)null }));
         }

@@ -279,13 +279,14 @@ public sealed class LocalVpn : IDisposable {
         if (data.Count != 3 || !data.ContainsKey("method") || !data.ContainsKey("path") || !data.ContainsKey("body")) throw new Exception("Ongeldige VPN-actie.");
         string method = data["method"] as string; string path = data["path"] as string;
         if (!Allowed(method, path)) throw new Exception("Deze VPN-actie is niet toegestaan.");
-        if (method == "POST" && (path == "/api/prepare" || path == "/api/connect")) {
+        string route = path.Split('?')[0];
+        if (method == "POST" && (route == "/api/prepare" || route == "/api/connect")) {
             Dictionary<string, object> withNetwork = data["body"] as Dictionary<string, object>;
             withNetwork = withNetwork == null ? new Dictionary<string, object>() : new Dictionary<string, object>(withNetwork);
             withNetwork["network_key"] = NetworkKey(); data["body"] = withNetwork;
         }
         long generation = 0;
-        if (method == "POST" && (path == "/api/connect" || path == "/api/cancel" || path == "/api/disconnect")) {
+        if (method == "POST" && (route == "/api/connect" || route == "/api/cancel" || route == "/api/disconnect")) {
             // Nieuwe verbindingspogingen, annuleringen en losmaakacties zijn alle
             // nieuwe eigenaarsacties.
             generation = Interlocked.Increment(ref operationGeneration);
@@ -294,9 +295,9 @@ public sealed class LocalVpn : IDisposable {
             withOperation["app_operation"] = generation; data["body"] = withOperation;
         }
         await Start();
-        if (path == "/api/connect" && generation != Interlocked.Read(ref operationGeneration)) throw new Exception("Deze verbindingspoging is gestopt.");
-        if (adopted && serviceVersion != Release && method != "GET" && path != "/api/disconnect") throw new Exception("Kies eerst VPN bijwerken om de verbindingsreparatie te installeren.");
-        return await Send(method, path, data["body"], path == "/api/connect" ? 300000 : 180000);
+        if (route == "/api/connect" && generation != Interlocked.Read(ref operationGeneration)) throw new Exception("Deze verbindingspoging is gestopt.");
+        if (adopted && serviceVersion != Release && method != "GET" && route != "/api/disconnect") throw new Exception("Kies eerst VPN bijwerken om de verbindingsreparatie te installeren.");
+        return await Send(method, path, data["body"], route == "/api/connect" ? 300000 : 180000);
     }
     async Task<object> Send(string method, string path, object body, int timeout) {
         var request = Request(apiBase + path, method);
