@@ -68,7 +68,7 @@ object Request(string action,Dictionary<string,object>values=null){
 lock(gate){
 using(var client=new NamedPipeClientStream(".",pipe,PipeDirection.InOut,PipeOptions.Asynchronous)){
 var connected=false;try{client.Connect(250);connected=true;}catch(TimeoutException){}
-if(!connected){if(action=="shutdown")return new{running=true};if(action=="state"&&RgbSettings.Load(root)==null)return new{running=false,stopped=true,saved=false};StartHelper();client.Connect(4000);}
+if(!connected){if(action=="shutdown")return new{running=false};if(action=="state"&&RgbSettings.Load(root)==null)return new{running=false,stopped=true,saved=false};StartHelper();client.Connect(4000);}
 uint helperProcessId=0;if(action=="shutdown")GetNamedPipeServerProcessId(client.SafePipeHandle.DangerousGetHandle(),out helperProcessId);
 var body=values==null?new Dictionary<string,object>():new Dictionary<string,object>(values);body.Add("action",action);
 RgbWire.Write(client,RgbSettings.Json().Serialize(body));
