@@ -1,25 +1,16 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Text;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using System.ComponentModel;
-using System.Security.Principal;
 using System.Linq;
-using Microsoft.Win32;
-using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using System.Management;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 public sealed class LocalWorkspace {

@@ -6,9 +6,7 @@ using System.Text.RegularExpressions;
 using System.IO;
 using System.IO.Pipes;
 using System.Security.Cryptography;
-using System.Security.AccessControl;
 using System.Security.Principal;
-using Microsoft.Win32.SafeHandles;
 using System.Web.Script.Serialization;
 using System.Runtime.InteropServices;
 

@@ -3,12 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Text.RegularExpressions;
-using System.IO.Pipes;
-using System.Security.Cryptography;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using Microsoft.Win32.SafeHandles;
-using System.Web.Script.Serialization;
 
 public sealed class RgbEffects:IDisposable{
 readonly object gate=new object();
