@@ -118,8 +118,8 @@ public static class ScreenColorMath {
   static readonly string[] keys={"brightness","contrast","exposure","gamma","saturation","vibrance","hue"};
   static readonly double[] min={0.7,0.7,-0.5,0.7,0,0,-180},max={1.3,1.3,0.5,1.5,1.8,1.5,180},defaults={1,1,0,1,1,1,0};
   public static float[] Matrix(Dictionary<string,object> input){
-    if(input==null||input.Count!=7)throw new Exception("Ongeldige schermkleuren.");double[] v=new double[7];
-    for(int i=0;i<7;i++){object raw;if(!input.TryGetValue(keys[i],out raw)||raw is string||raw is bool)throw new Exception("Ongeldige schuifwaarde.");v[i]=Convert.ToDouble(raw);if(double.IsNaN(v[i])||double.IsInfinity(v[i])||v[i]<min[i]||v[i]>max[i])throw new Exception("Schuifwaarde buiten bereik.");}
+    if(input==null||input.Count!=keys.Length)throw new Exception("Ongeldige schermkleuren.");double[] v=new double[keys.Length];
+    for(int i=0;i<keys.Length;i++){object raw;if(!input.TryGetValue(keys[i],out raw)||raw is string||raw is bool)throw new Exception("Ongeldige schuifwaarde.");v[i]=Convert.ToDouble(raw);if(double.IsNaN(v[i])||double.IsInfinity(v[i])||v[i]<min[i]||v[i]>max[i])throw new Exception("Schuifwaarde buiten bereik.");}
     double[,] color=new double[3,3];
     double p=v[4]*v[5],angle=v[6]*Math.PI/180,cos=Math.Cos(angle),sin=Math.Sin(angle);
     double[] luma={0.213,0.715,0.072};
@@ -132,7 +132,7 @@ public static class ScreenColorMath {
     for(int r=0;r<3;r++)for(int c=0;c<3;c++){double sum=0;for(int k=0;k<3;k++)sum+=color[r,k]*hue[c,k];matrix[r*5+c]=(float)(sum*scale);}
     matrix[20]=matrix[21]=matrix[22]=(float)offset;matrix[18]=matrix[24]=1;return matrix;
   }
-  public static Dictionary<string,object> Default(){var values=new Dictionary<string,object>();for(int i=0;i<7;i++)values.Add(keys[i],defaults[i]);return values;}
+  public static Dictionary<string,object> Default(){var values=new Dictionary<string,object>();for(int i=0;i<keys.Length;i++)values.Add(keys[i],defaults[i]);return values;}
   public static bool Same(float[] a,float[] b){if(a==null||b==null||a.Length!=25||b.Length!=25)return false;for(int i=0;i<25;i++)if(Math.Abs(a[i]-b[i])>0.00001)return false;return true;}
 }
 public sealed class ClientWindow:Form{
