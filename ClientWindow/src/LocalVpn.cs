@@ -217,8 +217,7 @@ public sealed class LocalVpn : IDisposable {
             ClientUpdates.SafePath(endpoint);
             if (new FileInfo(endpoint).Length > 4096) return false;
             Endpoint(json.Deserialize<Dictionary<string, object>>(File.ReadAllText(endpoint)));
-            object status = await Send("GET", "/api/status", null, 15000);
-            var result = status as Dictionary<string, object>;
+            var result = await Send("GET", "/api/status", null, 15000) as Dictionary<string, object>;
             serviceVersion = result != null && result.ContainsKey("engine_version") ? Convert.ToString(result["engine_version"]) : null;
             adopted = true;
         } catch {
@@ -364,15 +363,13 @@ public sealed class LocalVpn : IDisposable {
         try {
             if (adopted && serviceVersion == Release) return new { ok = true, mode = "service" };
             string engine = await VerifiedEngine();
-            object legacy = await Send("GET", "/api/legal", null, 15000);
-            var legacyAccepted = legacy as Dictionary<string, object>;
+            var legacyAccepted = await Send("GET", "/api/legal", null, 15000) as Dictionary<string, object>;
             await Send("POST", "/api/disconnect", null, 30000);
             if (!adopted) await CloseLocal();
             apiBase = token = null; adopted = false;
             await Elevated(engine, "service setup");
             if (!await Adopt() || serviceVersion != Release) throw new Exception("De bijgewerkte VPN-service reageert nog niet. Open de VPN opnieuw.");
-            object refreshed = await Send("GET", "/api/legal", null, 15000);
-            var current = refreshed as Dictionary<string, object>;
+            var current = await Send("GET", "/api/legal", null, 15000) as Dictionary<string, object>;
             // Goedkeuring is versiegebonden en door de engine opgeslagen.
             if (legacyAccepted != null && current != null && legacyAccepted.ContainsKey("accepted") && (bool)legacyAccepted["accepted"]
                 && Convert.ToInt32(legacyAccepted["version"]) == Convert.ToInt32(current["version"]))

@@ -23,7 +23,7 @@ foreach(var item in colors)if(!ValidColor(item))throw new Exception("Ongeldige R
 public static bool ValidColor(string c){return Regex.IsMatch(c??"","^#[a-fA-F0-9]{6}$");}
 public static JavaScriptSerializer Json(){return new JavaScriptSerializer{MaxJsonLength=16384,RecursionLimit=12};}
 public static string Root(){return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BelveTroClient","RGB");}
-public static string Pipe(){using(var hash=SHA256.Create()){var sid=WindowsIdentity.GetCurrent().User.Value;var value="GamingServerRGB-"+BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(sid+"|"+Process.GetCurrentProcess().SessionId))).Replace("-","").Substring(0,32).ToLowerInvariant();return value;}}
+public static string Pipe(){using(var hash=SHA256.Create()){var sid=WindowsIdentity.GetCurrent().User.Value;return "GamingServerRGB-"+BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(sid+"|"+Process.GetCurrentProcess().SessionId))).Replace("-","").Substring(0,32).ToLowerInvariant();}}
 public static void Safe(string path){
 for(var current=Path.GetFullPath(path);!string.IsNullOrEmpty(current);current=Path.GetDirectoryName(current)){
 if((Directory.Exists(current)||File.Exists(current))&&(File.GetAttributes(current)&FileAttributes.ReparsePoint)!=0)throw new Exception("RGB-pad is een koppeling.");
