@@ -48,8 +48,8 @@ public sealed class ClientUpdates
         }
         if(Hash(staged)!=manifest.sha256)throw new Exception("De updatecontrole is mislukt.");
         using(var resource=Assembly.GetExecutingAssembly().GetManifestResourceStream("UpdateAgent.exe")) using(var destination=new FileStream(agent,FileMode.CreateNew,FileAccess.Write,FileShare.None))resource.CopyTo(destination);
-        var host=Process.GetCurrentProcess(); string target=Application.ExecutablePath; SafePath(target);
-        var body=new{ target=target, staged=staged, sha=manifest.sha256, targetSha=Hash(target), pid=host.Id, start=host.StartTime.ToUniversalTime().Ticks };
+        var app=Process.GetCurrentProcess(); string target=Application.ExecutablePath; SafePath(target);
+        var body=new{ target=target, staged=staged, sha=manifest.sha256, targetSha=Hash(target), pid=app.Id, start=app.StartTime.ToUniversalTime().Ticks };
         var data=Encoding.UTF8.GetBytes(json.Serialize(body));
         try{File.WriteAllBytes(plan,ProtectedData.Protect(data,Encoding.UTF8.GetBytes("BelveTro update v1"),DataProtectionScope.CurrentUser));}finally{Array.Clear(data,0,data.Length);}
         var start=new ProcessStartInfo(agent,"\""+plan+"\""){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,WorkingDirectory=current};

@@ -159,8 +159,8 @@ public sealed class LocalVpn : IDisposable {
                 engine = Path.Combine(dir, m.executable.Replace('/', Path.DirectorySeparatorChar));
                 return new { ok = true };
             }
-            string zip = Path.Combine(root, "Voorbereiden-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(zip);
-            string archive = Path.Combine(zip, "pakket.zip");
+            string prepared = Path.Combine(root, "Voorbereiden-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(prepared);
+            string archive = Path.Combine(prepared, "pakket.zip");
             using (HttpWebResponse response = (HttpWebResponse)await Request(origin + m.url).GetResponseAsync()) {
                 if (response.ContentLength >= 0 && response.ContentLength != m.size) throw new Exception("VPN-download heeft een andere grootte.");
                 using (Stream input = response.GetResponseStream())
@@ -181,20 +181,20 @@ public sealed class LocalVpn : IDisposable {
                 foreach (ZipArchiveEntry entry in z.Entries) {
                     if (entry.FullName.EndsWith("/")) { if (!SafeEntry(entry.FullName.TrimEnd('/'))) throw new Exception("Onveilig VPN-pakketpad."); continue; }
                     BundleFile meta; if (!SafeEntry(entry.FullName) || !seen.Add(entry.FullName) || !expected.TryGetValue(entry.FullName, out meta) || entry.Length != meta.size) throw new Exception("Onverwacht bestand in VPN-pakket.");
-                    string path = Path.Combine(zip, entry.FullName.Replace('/', Path.DirectorySeparatorChar));
+                    string path = Path.Combine(prepared, entry.FullName.Replace('/', Path.DirectorySeparatorChar));
                     ClientUpdates.SafePath(path); Directory.CreateDirectory(Path.GetDirectoryName(path));
                     using (Stream input = entry.Open())
                     using (FileStream output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None)) input.CopyTo(output);
                 }
                 if (seen.Count != expected.Count) throw new Exception("VPN-pakket mist bestanden.");
             }
-            await Verify(zip, m);
-            File.WriteAllText(Path.Combine(zip, "installation.json"), json.Serialize(m), new UTF8Encoding(false));
+            await Verify(prepared, m);
+            File.WriteAllText(Path.Combine(prepared, "installation.json"), json.Serialize(m), new UTF8Encoding(false));
             File.Delete(archive);
             // Bestaat de doelmap al, dan stopt dit voor de rename; de
             // voorbereide map blijft behouden voor analyse.
             if (Directory.Exists(dir)) throw new Exception("De VPN-installatiemap bestaat al; bewaar deze voor controle.");
-            Directory.Move(zip, dir); engine = Path.Combine(dir, m.executable.Replace('/', Path.DirectorySeparatorChar));
+            Directory.Move(prepared, dir); engine = Path.Combine(dir, m.executable.Replace('/', Path.DirectorySeparatorChar));
             return new { ok = true };
           } finally { gate.Release(); }
         } finally { Interlocked.Exchange(ref installing, 0); }

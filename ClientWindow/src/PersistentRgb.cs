@@ -52,8 +52,8 @@ var op=stream.WriteAsync(data,0,data.Length);
 if(!op.Wait(10000))throw new Exception("RGB-verbinding reageert niet.");
 }
 public static string Read(Stream stream){
-using(var output=new MemoryStream()){var one=new byte[1024];
-while(true){var op=stream.ReadAsync(one,0,one.Length);if(!op.Wait(10000))throw new Exception("RGB-verbinding reageert niet.");var count=op.Result;if(count==0)throw new Exception("RGB-verbinding gesloten.");var index=Array.IndexOf(one,(byte)10,0,count);var use=index<0?count:index;if(output.Length+use>16384)throw new Exception("RGB-bericht te groot.");output.Write(one,0,use);if(index>=0)break;}
+using(var output=new MemoryStream()){var buffer=new byte[1024];
+while(true){var op=stream.ReadAsync(buffer,0,buffer.Length);if(!op.Wait(10000))throw new Exception("RGB-verbinding reageert niet.");var count=op.Result;if(count==0)throw new Exception("RGB-verbinding gesloten.");var index=Array.IndexOf(buffer,(byte)10,0,count);var use=index<0?count:index;if(output.Length+use>16384)throw new Exception("RGB-bericht te groot.");output.Write(buffer,0,use);if(index>=0)break;}
 return new UTF8Encoding(false,true).GetString(output.ToArray()).TrimEnd('\r');}
 }
 }

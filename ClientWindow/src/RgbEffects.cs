@@ -49,8 +49,8 @@ switch(section){case 0:return 0xff0000|rising<<8;case 1:return falling<<16|0xff0
 }
 var phase=(mode=="breathing"?0:ratio)+(mode=="custom"?0:offset);
 if(mode=="police")return values[(int)(seconds*rate*2)%values.Length];
-var global2=((phase%1)+1)%1*values.Length;
-var left=(int)global2;var right=(left+1)%values.Length;var blend=global2-left;
+var position=((phase%1)+1)%1*values.Length;
+var left=(int)position;var right=(left+1)%values.Length;var blend=position-left;
 var intensity=mode=="breathing"?.2+.8*(.5+.5*Math.Sin(seconds*rate*2)):1.0;
 return Channel(values[left],values[right],16,blend,intensity)|Channel(values[left],values[right],8,blend,intensity)|Channel(values[left],values[right],0,blend,intensity);
 }
