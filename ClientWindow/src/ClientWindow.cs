@@ -154,65 +154,65 @@ public sealed class ClientWindow:Form{
     };
     FormClosing+=delegate{colors.Dispose();Task.Run(()=>vpn.Stop()).Wait(20000);if(downloads!=null)downloads.Dispose();};
   }
-  static string S(Dictionary<string,object> m,string key){object v;return m.TryGetValue(key,out v)?v as string:null;}
-  static object V(Dictionary<string,object> m,string key){object v;m.TryGetValue(key,out v);return v;}
-  static List<object> L(Dictionary<string,object> m,string key){var v=V(m,key) as System.Collections.IEnumerable;return v==null||v is string?new List<object>():v.Cast<object>().ToList();}
-  static string[] Strings(Dictionary<string,object> m,string key){return V(m,key)==null?null:L(m,key).Select(x=>x as string).ToArray();}
+  static string Field(Dictionary<string,object> m,string key){object v;return m.TryGetValue(key,out v)?v as string:null;}
+  static object Value(Dictionary<string,object> m,string key){object v;m.TryGetValue(key,out v);return v;}
+  static List<object> Items(Dictionary<string,object> m,string key){var v=Value(m,key) as System.Collections.IEnumerable;return v==null||v is string?new List<object>():v.Cast<object>().ToList();}
+  static string[] Strings(Dictionary<string,object> m,string key){return Value(m,key)==null?null:Items(m,key).Select(x=>x as string).ToArray();}
   PersistentRgb Rgb(){return rgb??(rgb=new PersistentRgb());}
   async void Received(object sender,CoreWebView2WebMessageReceivedEventArgs e){
     Uri source;if(!Uri.TryCreate(e.Source,UriKind.Absolute,out source)||source.GetLeftPart(UriPartial.Authority)!=origin)return;
     object id=null;var handles=new List<object>();
-    try{var m=json.Deserialize<Dictionary<string,object>>(e.WebMessageAsJson);if(m==null)throw new Exception("Ongeldig bericht.");id=V(m,"id");
+    try{var m=json.Deserialize<Dictionary<string,object>>(e.WebMessageAsJson);if(m==null)throw new Exception("Ongeldig bericht.");id=Value(m,"id");
       var data=await Handle(m,e.AdditionalObjects,handles);
       Post(new{kind="reply",id,ok=true,data},handles);
-      if(S(m,"action")=="update-install"&&data!=null&&true.Equals(data.GetType().GetProperty("started").GetValue(data)))BeginInvoke((Action)Close);
+      if(Field(m,"action")=="update-install"&&data!=null&&true.Equals(data.GetType().GetProperty("started").GetValue(data)))BeginInvoke((Action)Close);
     }catch(Exception error){Post(new{kind="reply",id,ok=false,error=error.Message},null);}
   }
   void Post(object reply,List<object> handles){var text=json.Serialize(reply);if(handles==null||handles.Count==0)view.CoreWebView2.PostWebMessageAsJson(text);else view.CoreWebView2.PostWebMessageAsJson(text,handles);}
   object Share(UploadQueue.Opened opened,List<object> handles){handles.Add(view.CoreWebView2.Environment.CreateWebFileSystemFileHandle(opened.path,CoreWebView2FileSystemHandlePermission.ReadOnly));return opened.info;}
   async Task<object> Handle(Dictionary<string,object> m,IReadOnlyList<object> extra,List<object> handles){
-    string token=S(m,"token");var workflow=V(m,"workflow") as Dictionary<string,object>??new Dictionary<string,object>();var paths=extra.OfType<CoreWebView2File>().Select(f=>f.Path).ToList();
-    switch(S(m,"action")){
+    string token=Field(m,"token");var workflow=Value(m,"workflow") as Dictionary<string,object>??new Dictionary<string,object>();var paths=extra.OfType<CoreWebView2File>().Select(f=>f.Path).ToList();
+    switch(Field(m,"action")){
       case"workspace-choose":return workspace.Choose(this);
       case"workspace-snapshot":return workspace.Snapshot(token);
-      case"workspace-apply":return workspace.Apply(token,V(m,"files") as System.Collections.IEnumerable);
+      case"workspace-apply":return workspace.Apply(token,Value(m,"files") as System.Collections.IEnumerable);
       case"workspace-clear":return workspace.Clear();
-      case"artifact-start":return workspace.ArtifactStart(token,S(m,"name"),Convert.ToInt64(V(m,"size")));
-      case"artifact-chunk":return workspace.ArtifactChunk(token,S(m,"id"),Convert.ToInt64(V(m,"offset")),S(m,"data"));
-      case"artifact-finish":return workspace.ArtifactFinish(token,S(m,"id"));
-      case"artifact-cancel":return workspace.ArtifactCancel(token,S(m,"id"));
+      case"artifact-start":return workspace.ArtifactStart(token,Field(m,"name"),Convert.ToInt64(Value(m,"size")));
+      case"artifact-chunk":return workspace.ArtifactChunk(token,Field(m,"id"),Convert.ToInt64(Value(m,"offset")),Field(m,"data"));
+      case"artifact-finish":return workspace.ArtifactFinish(token,Field(m,"id"));
+      case"artifact-cancel":return workspace.ArtifactCancel(token,Field(m,"id"));
       case"screen-capture":return await ScreenPreview.Capture(this);
-      case"colors-set":return await colors.Request("set",V(m,"values") as Dictionary<string,object>);
+      case"colors-set":return await colors.Request("set",Value(m,"values") as Dictionary<string,object>);
       case"colors-state":return await colors.Request("state");
       case"colors-stop":return await colors.Request("stop");
       case"login-read":return vault.Read();
-      case"login-save":vault.Save(S(m,"username"),S(m,"password"));return null;
+      case"login-save":vault.Save(Field(m,"username"),Field(m,"password"));return null;
       case"login-clear":vault.Clear();return null;
       case"update-check":return await updates.Check();
       case"update-install":return await updates.Install();
-      case"rgb-effect":return await Task.Run(()=>Rgb().Start(S(m,"device"),S(m,"preset"),Convert.ToDouble(V(m,"speed")),Strings(m,"colors")));
-      case"rgb-solid":return await Task.Run(()=>Rgb().Set(S(m,"device"),S(m,"color")));
+      case"rgb-effect":return await Task.Run(()=>Rgb().Start(Field(m,"device"),Field(m,"preset"),Convert.ToDouble(Value(m,"speed")),Strings(m,"colors")));
+      case"rgb-solid":return await Task.Run(()=>Rgb().Set(Field(m,"device"),Field(m,"color")));
       case"rgb-stop":return await Task.Run(()=>Rgb().Stop());
       case"rgb-state":return await Task.Run(()=>Rgb().State());
       case"rgb-shutdown":return await Task.Run(()=>Rgb().Shutdown());
       case"rgb-clear":await Task.Run(()=>Rgb().Clear());return null;
-      case"rgb-frame":return RgbEffects.Frame(S(m,"preset"),Convert.ToInt32(V(m,"count")),Convert.ToDouble(V(m,"seconds")),Convert.ToDouble(V(m,"speed")),Strings(m,"colors"));
+      case"rgb-frame":return RgbEffects.Frame(Field(m,"preset"),Convert.ToInt32(Value(m,"count")),Convert.ToDouble(Value(m,"seconds")),Convert.ToDouble(Value(m,"speed")),Strings(m,"colors"));
       case"vpn-info":return vpn.Info();
       case"vpn-install":return await vpn.Install();
       case"vpn-start":await vpn.Start();return null;
-      case"vpn-call":return await vpn.Call(new Dictionary<string,object>{{"method",V(m,"method")},{"path",V(m,"path")},{"body",V(m,"body")}});
+      case"vpn-call":return await vpn.Call(new Dictionary<string,object>{{"method",Value(m,"method")},{"path",Value(m,"path")},{"body",Value(m,"body")}});
       case"vpn-setup":return await vpn.Setup();
       case"vpn-remove":return await vpn.Remove();
-      case"session":owner=S(m,"owner");return null;
+      case"session":owner=Field(m,"owner");return null;
       case"downloads-list":return downloads.List(owner);
-      case"download-cancel":return downloads.Cancel(owner,S(m,"id"));
-      case"uploads-register":return uploads.Register(owner,workflow,paths,L(m,"files"));
-      case"uploads-register-batch":return uploads.RegisterBatch(owner,S(m,"id"),Convert.ToInt32(V(m,"offset")),Convert.ToInt32(V(m,"total")),workflow,paths,L(m,"files"));
-      case"uploads-list":return uploads.List(owner,true.Equals(V(m,"compact")));
-      case"uploads-files":return uploads.Files(owner,S(m,"id"),Convert.ToInt32(V(m,"offset")),Convert.ToInt32(V(m,"limit")));
-      case"uploads-forget":return uploads.Forget(owner,S(m,"id"));
-      case"uploads-open":return Share(uploads.Open(owner,S(m,"id"),Convert.ToInt32(V(m,"index"))),handles);
-      case"uploads-open-many":return uploads.OpenMany(owner,S(m,"id"),L(m,"indices").Select(Convert.ToInt32).ToArray()).Select(o=>Share(o,handles)).ToList();
+      case"download-cancel":return downloads.Cancel(owner,Field(m,"id"));
+      case"uploads-register":return uploads.Register(owner,workflow,paths,Items(m,"files"));
+      case"uploads-register-batch":return uploads.RegisterBatch(owner,Field(m,"id"),Convert.ToInt32(Value(m,"offset")),Convert.ToInt32(Value(m,"total")),workflow,paths,Items(m,"files"));
+      case"uploads-list":return uploads.List(owner,true.Equals(Value(m,"compact")));
+      case"uploads-files":return uploads.Files(owner,Field(m,"id"),Convert.ToInt32(Value(m,"offset")),Convert.ToInt32(Value(m,"limit")));
+      case"uploads-forget":return uploads.Forget(owner,Field(m,"id"));
+      case"uploads-open":return Share(uploads.Open(owner,Field(m,"id"),Convert.ToInt32(Value(m,"index"))),handles);
+      case"uploads-open-many":return uploads.OpenMany(owner,Field(m,"id"),Items(m,"indices").Select(Convert.ToInt32).ToArray()).Select(o=>Share(o,handles)).ToList();
       default:throw new Exception("Onbekende actie.");
     }
   }
