@@ -1,6 +1,5 @@
 // Stand-in voor Microsoft Edge WebView2 (Microsoft.Web.WebView2.WinForms): het besturingselement toont
 // alleen het adres waarop het staat; de pagina zelf is de stand-in in Microsoft.Web.WebView2.Core.
-using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
